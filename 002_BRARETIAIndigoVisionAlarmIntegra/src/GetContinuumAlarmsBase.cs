@@ -213,7 +213,9 @@ namespace BRARETIA.IndigoVisionAlarmIntegration
                 string afterDetectorString = alarmMessage.Substring(indexOfDetectorString + detectorString.Length, alarmMessage.Length - indexOfDetectorString - detectorString.Length).Trim();
 
                 int indexOfSemiColon = afterDetectorString.IndexOf(";", StringComparison.Ordinal);
-                // Everything from the first semicolon onward, e.g. "; FIRE".
+                if (indexOfSemiColon < 0) indexOfSemiColon = afterDetectorString.Length;
+                // Everything from the first semicolon onward, e.g. "; FIRE", or empty when no
+                // semicolon follows the detector text.
                 string afterSemicolon = afterDetectorString.Substring(indexOfSemiColon, afterDetectorString.Length - indexOfSemiColon).Trim();
                 // Takes the text before the semicolon, e.g. "12". If the semicolon appears only
                 // before the detector text, this part holds no semicolon and afterSemicolon is
