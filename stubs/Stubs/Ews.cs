@@ -1,4 +1,5 @@
-// Stand-in for the SmartConnector EWS alarm reader: asks an EWS server over HTTP for its alarm list.
+// Stand-in for the SmartConnector EWS alarm reader and the EWS alarm states: asks an EWS server over
+// HTTP for its alarm list.
 using System;
 using System.Collections.Generic;
 using System.Linq;
