@@ -72,7 +72,7 @@ namespace BRARETIA.ContinuumClient
             sqlCommand.Parameters.AddWithValue("@LastAlarmTimeUtc", LastAlarmTimeUtc.ToLocalTime());
             try
             {
-                SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
+                using SqlDataReader sqlDataReader = sqlCommand.ExecuteReader();
                 while (sqlDataReader.Read())
                 {
                     Alarm alarm = new Alarm()
@@ -108,7 +108,7 @@ namespace BRARETIA.ContinuumClient
             catch (ApplicationException ex)
             {
                 // Only ApplicationException is caught here; SQL and parse errors still reach the
-                // caller.
+                // caller, after the data reader is closed so the connection can be used again.
                 alarmResults.Exception = ex;
                 alarmResults.Status = Status.Failed;
             }
