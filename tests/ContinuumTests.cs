@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using BRARETIA.ContinuumClient;
 using BRARETIA.IndigoVisionAlarmIntegration;
 using Example;
@@ -42,6 +43,15 @@ namespace Tests
                 command.Parameters.AddWithValue("@Priority", row.Priority);
                 command.ExecuteNonQuery();
             }
+        }
+
+        private void ExecuteSqlite(string commandText)
+        {
+            using var connection = new SqliteConnection("Data Source=" + _databaseFile);
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = commandText;
+            command.ExecuteNonQuery();
         }
 
         private GetContinuumAlarmsProcessor CreateProcessor(params string[] settings)
@@ -95,10 +105,26 @@ namespace Tests
         }
 
         [Fact]
-        public void ReaderConstructorThrowsWhenTheServerCannotBeReached()
+        public void ReaderClosesItsRowsWhenARowCannotBeParsed()
+        {
+            Insert(("ZONE DETECTOR 12; FIRE", 2, "XXXXXXXXXX333"));
+            ExecuteSqlite("UPDATE AlarmView_V SET ToState = 'x'");
+            using var reader = new ContinuumAlarmItemReader(ConnectionString, 1, 5, DateTime.UtcNow.AddMinutes(-5));
+
+            Assert.Throws<FormatException>(() => reader.ReadAlarms());
+            ExecuteSqlite("UPDATE AlarmView_V SET ToState = 2");
+
+            Assert.Equal(new[] { 3 }, reader.ReadAlarms().Alarms.Select(alarm => alarm.Priority));
+        }
+
+        [Fact]
+        public async Task UnreachableServerThrowsFromTheReaderAndTheProcessorStillStops()
         {
             _server.Dispose();
             Assert.Throws<SqlException>(() => new ContinuumAlarmItemReader(ConnectionString, 1, 5));
+
+            Task run = Task.Run(() => HostRun.Capture(CreateProcessor(), 1500));
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(10000)));
         }
 
         public void Dispose()

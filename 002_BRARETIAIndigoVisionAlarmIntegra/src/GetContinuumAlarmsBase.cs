@@ -247,7 +247,7 @@ namespace BRARETIA.IndigoVisionAlarmIntegration
         /// </summary>
         public void DisposeConnection()
         {
-            _continuumAlarmItemReader.Dispose();
+            _continuumAlarmItemReader?.Dispose();
         }
     }
 }

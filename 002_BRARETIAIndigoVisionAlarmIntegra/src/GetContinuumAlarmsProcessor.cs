@@ -18,10 +18,9 @@ namespace BRARETIA.IndigoVisionAlarmIntegration
         protected override IEnumerable<Prompt> Execute_Subclass()
         {
             // wait until database is connected
-            while (!IsConnected)
+            while (!IsConnected && !IsCancellationRequested)
             {
-                // Retries once a second until the reader is built; cancellation is not checked in
-                // this loop.
+                // Retries once a second until the reader is built or cancellation is requested.
                 InitiateDatabaseConnection();
                 Thread.Sleep(1000);
             }
@@ -35,7 +34,7 @@ namespace BRARETIA.IndigoVisionAlarmIntegration
                 Thread.Sleep(1000);
             }
 
-            // Reached only after cancellation, once the connection loop has succeeded.
+            // Reached only after cancellation; without a connection there is nothing to close.
             DisposeConnection();
 
             return new List<Prompt>();
