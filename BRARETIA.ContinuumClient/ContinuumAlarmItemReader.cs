@@ -95,13 +95,13 @@ namespace BRARETIA.ContinuumClient
                 }
                 // The mark advances only from alarms kept by the filter; if none are kept, the
                 // next poll asks from the same time again.
-                var lastAlarm = (alarmsList.OrderByDescending(alm => alm.TimeOfLog)).FirstOrDefault();
+                var lastAlarm = alarmsList.OrderByDescending(alm => alm.TimeOfLog).FirstOrDefault();
                 if (lastAlarm != null) LastAlarmTimeUtc = lastAlarm.TimeOfLog.ToUniversalTime();
                 alarmResults.Alarms.AddRange(alarmsList);
                 // On success this holds a diagnostic summary, not an error, so a set Exception
                 // does not mean failure.
                 alarmResults.Exception = new ApplicationException(string.Format("Last Alarm Time UTC {0} : SQL Reader Has Rows {1} : Alarms List Count : {2} : Transferred Alarms List {3} : Priority From {4} Priority To {5}",
-                    new object[] { LastAlarmTimeUtc, sqlDataReader.HasRows, alarmsList.Count, alarmResults.Alarms.Count,PriorityFrom,PriorityTo})); 
+                    LastAlarmTimeUtc, sqlDataReader.HasRows, alarmsList.Count, alarmResults.Alarms.Count, PriorityFrom, PriorityTo));
                 alarmResults.Status = Status.Success;
                 sqlDataReader.Close();
             }

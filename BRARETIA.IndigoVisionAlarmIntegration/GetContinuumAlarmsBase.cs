@@ -142,7 +142,7 @@ namespace BRARETIA.IndigoVisionAlarmIntegration
             Logger.LogDebug(LogCategory.Processor, results.Status);
             if (results.Status == Status.Success)
             {
-                foreach (Alarm alarm in results.Alarms.ToList())
+                foreach (Alarm alarm in results.Alarms)
                 {
                     Logger.LogDebug("Alarm Read : " + alarm.MessageText);
                 }
@@ -165,7 +165,7 @@ namespace BRARETIA.IndigoVisionAlarmIntegration
                     var alarmToRem = Alarms.FirstOrDefault(x => x.MessageText == alarm.MessageText && x.TimeOfLog == alarm.TimeOfLog);
                     if(alarmToRem != null)
                     {
-                        Logger.LogDebug(LogCategory.Processor, $"{alarmToRem.AlarmName + " will be deleted."}");
+                        Logger.LogDebug(LogCategory.Processor, $"{alarmToRem.AlarmName} will be deleted.");
                         Alarms.Remove(alarmToRem);
                     }
                 }
@@ -194,7 +194,7 @@ namespace BRARETIA.IndigoVisionAlarmIntegration
 
                 if (!alarmMessage.Contains(detectorString))
                 {
-                    Logger.LogInfo(LogCategory.Processor, $"{alarm.AlarmName + " does not contain the Detector string " + detectorString + " and it will be deleted from the list."}");
+                    Logger.LogInfo(LogCategory.Processor, $"{alarm.AlarmName} does not contain the Detector string {detectorString} and it will be deleted from the list.");
                     AlarmsToBeDeleted.Add(alarm);
                     continue;
                 }

@@ -93,7 +93,7 @@ namespace BRARETIA.IndigoVisionAlarmIntegration
         {
             // Only alarms in the Active state are passed on; nothing is kept between polls, so
             // each poll considers every active alarm the reader returns.
-            var alarms = alarmItemReader.ReadData().DataRead.ToList().Where(alarm => alarm.State == EwsAlarmStateEnum.Active).ToList();
+            var alarms = alarmItemReader.ReadData().DataRead.Where(alarm => alarm.State == EwsAlarmStateEnum.Active).ToList();
             if (alarms.Count != 0)
             {
                 SendAlarmItems(alarms);
