@@ -225,12 +225,12 @@ namespace BRARETIA.IndigoVisionAlarmIntegration
                 Logger.LogDebug(LogCategory.Processor, "About to send alarm");
                 try
                 {
-                    IvBind2 b = new IvBind2();
+                    IvBind2 ivBind = new IvBind2();
                     // int.Parse throws on non-numeric text, which the catch below logs; the alarm
                     // then stays pending and is parsed again on each poll. The cast keeps only the
                     // low 16 bits, so 65537 becomes 1.
                     ushort detectorId = (ushort)int.Parse(detector);
-                    b.SendEvent(AlarmServerIpAddress, detectorId, LocalIpAddress, DateTime.UtcNow);
+                    ivBind.SendEvent(AlarmServerIpAddress, detectorId, LocalIpAddress, DateTime.UtcNow);
                     Logger.LogDebug(LogCategory.Processor, $"Alarm Event send to Detector {detectorId}");
                     // Queued for deletion only after SendEvent returned without throwing.
                     AlarmsToBeDeleted.Add(alarm);

@@ -119,10 +119,10 @@ namespace BRARETIA.IndigoVisionAlarmIntegration
                     string afterDetectorString = alarm.Message.Substring(indexOfDetectorString + Detector.Length, alarm.Message.Length - indexOfDetectorString - Detector.Length).Trim();
                     try
                     {
-                        IvBind2 b = new IvBind2();
+                        IvBind2 ivBind = new IvBind2();
                         // The cast keeps only the low 16 bits of the parsed value.
                         ushort detectorId = (ushort)int.Parse(afterDetectorString);
-                        b.SendEvent(AlarmServerIpAddress, detectorId, LocalIpAddress, DateTime.UtcNow);
+                        ivBind.SendEvent(AlarmServerIpAddress, detectorId, LocalIpAddress, DateTime.UtcNow);
                         Logger.LogDebug(LogCategory.Processor, $"Alarm Event send to Detector {detectorId}");
                     }
                     catch (Exception exception)
